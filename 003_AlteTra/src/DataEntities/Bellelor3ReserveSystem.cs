@@ -80,6 +80,7 @@ namespace AlteTra.DataEntities
     /// </summary>
     public enum FulfillmentType {
       CANCEL = 0,
+      UNPAID = CANCEL,
       PAID = 1
     }
 
