@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -27,10 +29,22 @@ namespace SeldaRo.Tests
             Assert.Equal(0, Run("set", "ticketPrinterName", "SeldaRo").code);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Environment.CurrentDirectory = oldDirectory;
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// An HTTP prefix on a free loopback port, for the stand-ins hosted in-process.
+        /// </summary>
+        protected static string FreePrefix()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
+            probe.Stop();
+            return $"http://127.0.0.1:{port}/";
         }
 
         protected DbManager Db => new DbManager(Path.Combine(folder, "AppData", "seldaro.db"));

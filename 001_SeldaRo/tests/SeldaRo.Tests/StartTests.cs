@@ -83,9 +83,10 @@ namespace SeldaRo.Tests
         [Fact]
         public void ActivationIsRefusedAndPrintoutsStayStamped()
         {
-            using (new LicenseServer.LicenseServer("http://127.0.0.1:18391/"))
+            var prefix = FreePrefix();
+            using (new LicenseServer.LicenseServer(prefix))
             {
-                var activation = Run("activate", "KEY-1234", "http://127.0.0.1:18391/activate");
+                var activation = Run("activate", "KEY-1234", prefix + "activate");
                 Assert.Equal(1, activation.code);
                 Assert.Contains("403", activation.error);
                 Assert.Contains(LicenseServer.LicenseServer.Refusal, activation.error);
