@@ -218,35 +218,37 @@ namespace SeldaRo
             {
                 foreach (var item in db.ReceiptItemsOfReceiptId(receipt.id))
                 {
-                    var product = products.FirstOrDefault(p => p.name == item.name);
-                    if (product == null)
-                    {
-                        products.Add(product = new PrintReceiptProduct { name = item.name });
-                    }
+                    var product = Entry(products, p => p.name == item.name, () => new PrintReceiptProduct { name = item.name });
                     product.amount += item.amount;
                     product.amountWithVat += item.price_with_vat_total;
 
                     var vatName = item.vat_rate.ToString("0.##", CultureInfo.InvariantCulture) + "%";
-                    var vatRate = vatRates.FirstOrDefault(v => v.name == vatName);
-                    if (vatRate == null)
-                    {
-                        vatRates.Add(vatRate = new PrintReceiptVatRate { name = vatName, rate = item.vat_rate });
-                    }
+                    var vatRate = Entry(vatRates, v => v.name == vatName, () => new PrintReceiptVatRate { name = vatName, rate = item.vat_rate });
                     vatRate.amountWithVat += item.price_with_vat_total;
                     vatRate.taxBase += item.price_without_vat * item.amount;
                     vatRate.tax += item.vat;
 
-                    var paymentMethod = paymentMethods.FirstOrDefault(p => p.name == receipt.payment_method);
-                    if (paymentMethod == null)
-                    {
-                        paymentMethods.Add(paymentMethod = new PrintPaymentMethod { name = receipt.payment_method });
-                    }
+                    var paymentMethod = Entry(paymentMethods, p => p.name == receipt.payment_method, () => new PrintPaymentMethod { name = receipt.payment_method });
                     paymentMethod.amountWithVat += item.price_with_vat_total;
                 }
             }
             printingManager.PrintShiftReport(shift, products, vatRates, paymentMethods);
             Console.WriteLine($"Shift {shift.id} closed: {paymentMethods.Sum(p => p.amountWithVat):0.00} CZK");
             return 0;
+        }
+
+        /// <summary>
+        /// The entry of the list that matches, added first when there is none.
+        /// </summary>
+        private static T Entry<T>(List<T> list, Func<T, bool> match, Func<T> create)
+        {
+            var entry = list.FirstOrDefault(match);
+            if (entry == null)
+            {
+                entry = create();
+                list.Add(entry);
+            }
+            return entry;
         }
 
         /// <summary>
@@ -261,7 +263,7 @@ namespace SeldaRo
                 Console.Error.WriteLine("Signing in to the shop failed (settings shopServer, shopLogin, shopPassword).");
                 return 1;
             }
-            switch (string.Join(" ", args.Take(2)))
+            switch (args[0] == "basket" && args.Length > 1 ? "basket " + args[1] : args[0])
             {
                 case "session" when args.Length == 1:
                     var session = Answer(shop.GetSession());
@@ -269,7 +271,7 @@ namespace SeldaRo
                     return 0;
                 case "events" when args.Length == 1:
                     return ShowEvents();
-                case var _ when args[0] == "event" && args.Length == 2:
+                case "event" when args.Length == 2:
                     int eventId = int.Parse(args[1]);
                     var detail = Answer(shop.GetEventDetail(eventId));
                     Console.WriteLine($"{detail.id} {detail.name}");
@@ -303,9 +305,9 @@ namespace SeldaRo
                 case "basket slot" when args.Length == 4:
                     Answer(shop.PostTicketSlots($"[{{\"slot_id\":{long.Parse(args[2])},\"ticket_id\":{long.Parse(args[3])}}}]"));
                     return ShowBasket();
-                case var _ when args[0] == "order" && args.Length == 6:
+                case "order" when args.Length == 6:
                     return Order(args[1], args[2], args[3], args[4], args[5]);
-                case var _ when args[0] == "cancel" && args.Length == 2:
+                case "cancel" when args.Length == 2:
                     var cancel = new FullfillmentOfOrderData { order_id = long.Parse(args[1]), fulfillmentType = FulfillmentType.UNPAID };
                     Answer(shop.SetFulfillmentOfOrder(cancel));
                     Console.WriteLine($"Order {cancel.order_id} cancelled.");
