@@ -155,7 +155,10 @@ namespace Bellelor3Server
                 }.ToString(Formatting.None);
             }
             if (method == "GET" && (match = Regex.Match(path, "^/[a-z]{2}/api/tickets/seats/(\\d+)$")).Success)
-                return new JObject { ["event-id"] = FindEvent(match.Groups[1].Value)["id"], ["seats"] = FindEvent(match.Groups[1].Value)["seats"] }.ToString(Formatting.None);
+            {
+                var e = FindEvent(match.Groups[1].Value);
+                return new JObject { ["event-id"] = e["id"], ["seats"] = e["seats"] }.ToString(Formatting.None);
+            }
             if (method == "GET" && path == "/apiv2/public/slots")
                 return Slots(request.QueryString.GetValues("filter[ids][]"));
             if (method == "GET" && path == "/apiv2/public/zones")
@@ -347,13 +350,15 @@ namespace Bellelor3Server
                     });
                     total += withVat;
                 }
-                var slots = assignments.Where(a => a.session == session && a.basketItemId == (long) item["id"]).GroupBy(a => a.slotId)
-                    .Select(g => catalogue["slots"].First(s => (long) s["id"] == g.Key))
-                    .Select(s => new JObject
+                var slots = assignments.Where(a => a.session == session && a.basketItemId == (long) item["id"]).GroupBy(a => a.slotId).Select(g =>
+                {
+                    var slot = catalogue["slots"].First(s => (long) s["id"] == g.Key);
+                    return new JObject
                     {
-                        ["name"] = ((DateTime) s["start"]).ToString("dd.MM.yyyy HH:mm") + " - " + ((DateTime) s["end"]).ToString("HH:mm"),
-                        ["count"] = assignments.Count(a => a.session == session && a.basketItemId == (long) item["id"] && a.slotId == (long) s["id"])
-                    });
+                        ["name"] = ((DateTime) slot["start"]).ToString("dd.MM.yyyy HH:mm") + " - " + ((DateTime) slot["end"]).ToString("HH:mm"),
+                        ["count"] = g.Count()
+                    };
+                });
                 tickets.Add(new JObject
                 {
                     ["name"] = e["name"] + " - " + price["name"],

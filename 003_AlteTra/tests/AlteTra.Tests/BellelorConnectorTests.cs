@@ -115,6 +115,7 @@ namespace AlteTra.Tests
             Assert.Null(connector.CreateOrder("jan@example.cz", "Jan", "Novák", "777"));
 
             connector.PostIntoBasket(Basket(201, 2));
+            Assert.True(connector.PostTicketSlots($"[{{\"slot_id\":501,\"ticket_id\":{connector.GetBasket().items[0].id}}}]"));
             long? orderId = connector.CreateOrder("jan@example.cz", "Jan", "Novák", "777");
             Assert.NotNull(orderId);
             Assert.Empty(connector.GetBasket().items);
@@ -126,6 +127,7 @@ namespace AlteTra.Tests
             var ticket = order.tickets.Single();
             Assert.Equal(("Prohlídka zahrady", "Rodina", "Zámecká zahrada"), (ticket.event_name, ticket.price_name, ticket.place_name));
             Assert.Equal(new DateTime(2027, 5, 1, 10, 0, 0), ticket.GetEventStart());
+            Assert.Equal("01.05.2027 11:00 - 12:00", ticket.GetSlotsForDb());
             Assert.Equal(2, ticket.items.Select(i => i.code).Distinct().Count());
             Assert.Equal((250m, 302.5m, 52.5m, 21), (ticket.items[0].price_base.Value, ticket.items[0].price.Value, ticket.items[0].price_vat.Value, ticket.items[0].vat_type.Value));
 
