@@ -21,14 +21,14 @@ namespace Bellelor3Server
         private const string OrderDateFormat = "yyyy-MM-ddTHH:mm:ss.fffzzz";
         private readonly HttpListener listener = new HttpListener();
         private readonly JObject catalogue;
-        private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
-        private readonly Dictionary<string, Session> users = new Dictionary<string, Session>();
+        private readonly Dictionary<string, Account> sessions = new Dictionary<string, Account>(); // by bearer
+        private readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>(); // by login
         private readonly List<SlotAssignment> assignments = new List<SlotAssignment>();
         private readonly List<JObject> orders = new List<JObject>();
         private int lastBasketItemId;
         private int lastTicketCode;
 
-        private class Session
+        private class Account
         {
             public string login;
             public List<JObject> basket = new List<JObject>();
@@ -36,7 +36,7 @@ namespace Bellelor3Server
 
         private class SlotAssignment
         {
-            public Session session;
+            public Account account;
             public long basketItemId;
             public long priceId;
             public long slotId;
@@ -112,24 +112,25 @@ namespace Bellelor3Server
                 var user = catalogue["users"].FirstOrDefault(u => (string) u["login"] == (string) login["login"] && (string) u["password"] == (string) login["password"]);
                 if (user == null) throw new HttpError(401, "Wrong login or password.");
                 var token = Guid.NewGuid().ToString("N");
-                if (!users.ContainsKey((string) user["login"]))
+                var userLogin = (string) user["login"];
+                if (!accounts.TryGetValue(userLogin, out Account userAccount))
                 {
-                    users[(string) user["login"]] = new Session { login = (string) user["login"] };
+                    accounts[userLogin] = userAccount = new Account { login = userLogin };
                 }
-                sessions[token] = users[(string) user["login"]];
+                sessions[token] = userAccount;
                 response.Headers.Add("Set-Cookie", "bellelor_session=" + token + "; path=/");
                 return "{}";
             }
 
             var authorization = request.Headers["Authorization"] ?? "";
-            if (!authorization.StartsWith("Bearer ") || !sessions.TryGetValue(authorization.Substring(7), out Session session))
+            if (!authorization.StartsWith("Bearer ") || !sessions.TryGetValue(authorization.Substring(7), out Account account))
             {
                 throw new HttpError(401, "Not signed in.");
             }
 
             Match match;
             if (method == "GET" && Regex.IsMatch(path, "^/[a-z]{2}/api/application/session$"))
-                return new JObject { ["status"] = "ok", ["test"] = true, ["response"] = session.login }.ToString(Formatting.None);
+                return new JObject { ["status"] = "ok", ["test"] = true, ["response"] = account.login }.ToString(Formatting.None);
             if (method == "GET" && path == "/api/1.0/tickets/events")
                 return Events(request.QueryString);
             if (method == "GET" && path == "/apiv2/public/events-ticketsets")
@@ -164,18 +165,18 @@ namespace Bellelor3Server
             if (method == "GET" && path == "/apiv2/public/zones")
                 return new JObject { ["zones"] = catalogue["zones"] }.ToString(Formatting.None);
             if (path == "/apiv2/public/tickets-slots")
-                return TicketSlots(method, session, requestBody);
+                return TicketSlots(method, account, requestBody);
             if (path == "/api/1.0/orders/basket")
-                return Basket(method, session, requestBody);
+                return Basket(method, account, requestBody);
             if (method == "DELETE" && (match = Regex.Match(path, "^/api/1.0/orders/basket/(-?\\d+)$")).Success)
             {
                 var id = long.Parse(match.Groups[1].Value);
-                session.basket.RemoveAll(item => id == -1 || (long) item["id"] == id);
-                assignments.RemoveAll(a => a.session == session && (id == -1 || a.basketItemId == id));
+                account.basket.RemoveAll(item => id == -1 || (long) item["id"] == id);
+                assignments.RemoveAll(a => a.account == account && (id == -1 || a.basketItemId == id));
                 return "{}";
             }
             if (method == "POST" && path == "/api/1.0/orders/order")
-                return CreateOrder(session, JObject.Parse(requestBody));
+                return CreateOrder(account, JObject.Parse(requestBody));
             if ((match = Regex.Match(path, "^/api/1.0/orders/order/(\\d+)$")).Success)
             {
                 var order = orders.FirstOrDefault(o => (string) o["id"] == match.Groups[1].Value) ?? throw new HttpError(404, "No such order.");
@@ -255,7 +256,7 @@ namespace Bellelor3Server
         /// POST takes [{"slot_id":..,"ticket_id":<basket item id>}] or {"data":[{"zone_id":..,
         /// "price_id":..,"slot_id":..}]}; a full slot or an unknown basket ticket is refused.
         /// </summary>
-        private string TicketSlots(string method, Session session, string requestBody)
+        private string TicketSlots(string method, Account account, string requestBody)
         {
             if (method == "POST")
             {
@@ -263,20 +264,20 @@ namespace Bellelor3Server
                 foreach (var pair in body is JArray ? body : body["data"])
                 {
                     var slot = catalogue["slots"].FirstOrDefault(s => (long) s["id"] == (long) pair["slot_id"]) ?? throw new HttpError(404, "No such slot.");
-                    var item = session.basket.FirstOrDefault(i => pair["ticket_id"] != null ? (long) i["id"] == (long) pair["ticket_id"] : (long) i["price_id"] == (long) pair["price_id"])
+                    var item = account.basket.FirstOrDefault(i => pair["ticket_id"] != null ? (long) i["id"] == (long) pair["ticket_id"] : (long) i["price_id"] == (long) pair["price_id"])
                         ?? throw new HttpError(404, "No such ticket in the basket.");
                     if (assignments.Count(a => a.slotId == (long) slot["id"]) >= (long) slot["capacity"])
                         throw new HttpError(409, "The slot is full.");
-                    assignments.Add(new SlotAssignment { session = session, basketItemId = (long) item["id"], priceId = (long) item["price_id"], slotId = (long) slot["id"] });
+                    assignments.Add(new SlotAssignment { account = account, basketItemId = (long) item["id"], priceId = (long) item["price_id"], slotId = (long) slot["id"] });
                 }
             }
-            return new JArray(assignments.Where(a => a.session == session).Select(a => new JObject { ["price_id"] = a.priceId, ["slot_id"] = a.slotId })).ToString(Formatting.None);
+            return new JArray(assignments.Where(a => a.account == account).Select(a => new JObject { ["price_id"] = a.priceId, ["slot_id"] = a.slotId })).ToString(Formatting.None);
         }
 
         /// <summary>
         /// POST {"standing":{"<price id>":amount}} adds the units to the basket item of that price.
         /// </summary>
-        private string Basket(string method, Session session, string requestBody)
+        private string Basket(string method, Account account, string requestBody)
         {
             if (method == "POST")
             {
@@ -285,7 +286,7 @@ namespace Bellelor3Server
                     var price = FindPrice(long.Parse(standing.Key));
                     int units = (int) standing.Value;
                     if (units < 1) throw new HttpError(400, "The amount must be positive.");
-                    var item = session.basket.FirstOrDefault(i => (long) i["price_id"] == (long) price["id"]);
+                    var item = account.basket.FirstOrDefault(i => (long) i["price_id"] == (long) price["id"]);
                     if (item != null)
                     {
                         item["units"] = (int) item["units"] + units;
@@ -293,7 +294,7 @@ namespace Bellelor3Server
                     }
                     var ticketset = price.Parent.Parent.Parent;
                     var e = ticketset.Parent.Parent.Parent;
-                    session.basket.Add(new JObject
+                    account.basket.Add(new JObject
                     {
                         ["id"] = ++lastBasketItemId,
                         ["price_id"] = price["id"],
@@ -311,7 +312,7 @@ namespace Bellelor3Server
                     });
                 }
             }
-            return new JObject { ["items"] = new JArray(session.basket), ["coupon"] = null }.ToString(Formatting.None);
+            return new JObject { ["items"] = new JArray(account.basket), ["coupon"] = null }.ToString(Formatting.None);
         }
 
         private JToken FindPrice(long id)
@@ -324,12 +325,12 @@ namespace Bellelor3Server
         /// The order takes the whole basket: one order ticket per basket item, one ticket item with
         /// a unique code per unit. The basket is emptied; its slot assignments stay with the order.
         /// </summary>
-        private string CreateOrder(Session session, JObject customer)
+        private string CreateOrder(Account account, JObject customer)
         {
-            if (session.basket.Count == 0) throw new HttpError(400, "The basket is empty.");
+            if (account.basket.Count == 0) throw new HttpError(400, "The basket is empty.");
             var tickets = new JArray();
             decimal total = 0;
-            foreach (var item in session.basket)
+            foreach (var item in account.basket)
             {
                 var price = FindPrice((long) item["price_id"]);
                 var ticketset = price.Parent.Parent.Parent;
@@ -350,7 +351,7 @@ namespace Bellelor3Server
                     });
                     total += withVat;
                 }
-                var slots = assignments.Where(a => a.session == session && a.basketItemId == (long) item["id"]).GroupBy(a => a.slotId).Select(g =>
+                var slots = assignments.Where(a => a.account == account && a.basketItemId == (long) item["id"]).GroupBy(a => a.slotId).Select(g =>
                 {
                     var slot = catalogue["slots"].First(s => (long) s["id"] == g.Key);
                     return new JObject
@@ -392,7 +393,7 @@ namespace Bellelor3Server
                 ["language"] = customer["language"],
                 ["price"] = total,
                 ["currency"] = "CZK",
-                ["created_by"] = session.login,
+                ["created_by"] = account.login,
                 ["type"] = customer["payment_type"],
                 ["paid_on"] = null,
                 ["created_on"] = DateTime.Now.ToString(OrderDateFormat, CultureInfo.InvariantCulture),
@@ -404,11 +405,11 @@ namespace Bellelor3Server
                 ["links"] = new JArray()
             };
             orders.Add(order);
-            foreach (var assignment in assignments.Where(a => a.session == session))
+            foreach (var assignment in assignments.Where(a => a.account == account))
             {
-                assignment.session = null;
+                assignment.account = null;
             }
-            session.basket.Clear();
+            account.basket.Clear();
             return new JObject { ["order_id"] = order["id"] }.ToString(Formatting.None);
         }
 
