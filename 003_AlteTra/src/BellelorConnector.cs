@@ -39,6 +39,7 @@ namespace AlteTra
 			this.username = username;
 			this.password = password;
 			this.lang = lang;
+			contentLang = lang;
 			viewRole = role;
 			this.logPath = logPath;
 		}
@@ -141,8 +142,6 @@ namespace AlteTra
 		public Bellelor3BasketItems GetBasket()
 		{
 			Bellelor3Log.Log("bellelor GetBellelorBasket() start", logPath);
-			// contentLang is never set in the constructor, so this parameter goes out empty unless
-			// it is assigned somewhere else.
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"api/1.0/orders/basket/?view={viewRole}&lang={lang}&content_lang={contentLang}"));
 			request.Accept = "application/json";
 			request.Method = "GET";
@@ -467,14 +466,9 @@ namespace AlteTra
 
 			string strFilter = string.Empty;
 			// Each id adds its own "&filter[ids][]=" parameter. For ids 5 and 7 the suffix is
-			// "&filter[ids][]=5,&filter[ids][]=7", because a comma is put in front of every
-			// parameter after the first. An empty list sends no filter at all.
+			// "&filter[ids][]=5&filter[ids][]=7". An empty list sends no filter at all.
 			foreach (long slot in slot_ids)
 			{
-				if (strFilter != string.Empty)
-				{
-					strFilter += ",";
-				}
 				strFilter += "&filter[ids][]=" + slot;
 			}
 

@@ -226,12 +226,9 @@ namespace Bellelor3Server
             }.ToString(Formatting.None);
         }
 
-        /// <summary>
-        /// The connector puts a comma after each id but the last ("5," then "7").
-        /// </summary>
         private string Slots(string[] idFilter)
         {
-            var ids = idFilter?.Select(v => long.Parse(v.TrimEnd(','))).ToList();
+            var ids = idFilter?.Select(v => long.Parse(v)).ToList();
             return new JArray(catalogue["slots"]
                 .Where(s => ids == null || ids.Contains((long) s["id"]))
                 .OrderBy(s => (DateTime) s["start"])

@@ -11,7 +11,7 @@ namespace SeldaRo.Tests
     /// </summary>
     public class ShopTests : SeldaRoRun
     {
-        private const string Layout = "{UDALOST_NAZEV}{NOVY_RADEK}{UDALOST_ZACATEK_DATUM_A_CAS_DMR_HH_MM}{NOVY_RADEK}{CENA} {CENA_MENA}{QR}{VSTUPENKA_NAZEV}";
+        private const string Layout = "{UDALOST_NAZEV}{NOVY_RADEK}{UDALOST_ZACATEK_DATUM_A_CAS_DMR_HH_MM}{NOVY_RADEK}{CENA} {CENA_MENA}{QR}{NOVY_RADEK}{VSTUPENKA_NAZEV}";
         private readonly string prefix;
         private readonly Bellelor3Server.Bellelor3Server server;
 

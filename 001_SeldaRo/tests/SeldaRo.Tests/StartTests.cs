@@ -34,6 +34,7 @@ namespace SeldaRo.Tests
             Assert.Contains("Vstupenka", pdf);
             Assert.Contains("CELKEM 287.50 CZK", pdf);
             Assert.Contains("21% 200.00 42.00 CZK", pdf);
+            Assert.Contains("12% 40.62 4.88 CZK", pdf);
             Assert.Contains("HOTOVOST", pdf);
 
             var malformed = Run("sell", "card", "Káva;1;45;12", "Čaj;jedna;30;12");
@@ -61,7 +62,8 @@ namespace SeldaRo.Tests
         {
             Assert.Equal(0, Run("set", "printReceipts", "false").code);
             Run("sell", "cash", "Káva;2;50;12", "Vstupenka;1;121;21");
-            Run("sell", "card", "Káva;1;50;12");
+            const string longName = "Koncert Filharmonie - Plné vstupné na galerii";
+            Run("sell", "card", "Káva;1;50;12", longName + ";1;363;21");
             long shiftId = Db.GetLastReceipt().shift_id;
 
             var pdf = RunPrinting(1, "close")[0];
@@ -69,10 +71,13 @@ namespace SeldaRo.Tests
             Assert.Contains("Káva 3 150.00 CZK", pdf);
             Assert.Contains("Vstupenka 1 121.00 CZK", pdf);
             Assert.Contains("12% (základ 133.92) 16.08", pdf);
-            Assert.Contains("21% (základ 100.00) 21.00", pdf);
+            Assert.Contains("21% (základ 400.00) 84.00", pdf);
             Assert.Contains("HOTOVOST 221.00 CZK", pdf);
-            Assert.Contains("KARTOU 50.00 CZK", pdf);
-            Assert.Contains("CELKEM 271.00 CZK", pdf);
+            Assert.Contains("KARTOU 413.00 CZK", pdf);
+            Assert.Contains("CELKEM 634.00 CZK", pdf);
+            var lines = pdf.Split('\n');
+            Assert.Contains(longName.Substring(0, 33), lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("Koncert") && l.Length > 33);
 
             Run("sell", "cash", "Káva;1;50;12");
             Receipt next = Db.GetLastReceipt();

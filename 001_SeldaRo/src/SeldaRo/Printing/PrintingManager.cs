@@ -627,12 +627,9 @@ namespace SeldaRo.Printing
                     listVatTaxes.Add(filtered);
                 }
 
-                // Each amount is cut to a whole number before it is added, so the VAT summary may
-                // differ from the exact total shown under CELKEM. For example, totals of 10.60 and
-                // 10.60 add 20 here, not 21.20.
-                filtered.amountWithVat += (int)receiptItem.price_with_vat_total;
-                filtered.taxBase += (int)(receiptItem.price_without_vat * receiptItem.amount);
-                filtered.tax += (int)receiptItem.vat;
+                filtered.amountWithVat += receiptItem.price_with_vat_total;
+                filtered.taxBase += receiptItem.price_without_vat * receiptItem.amount;
+                filtered.tax += receiptItem.vat;
             }
 
             hyphenText = "";
@@ -822,11 +819,11 @@ namespace SeldaRo.Printing
             {
                 string lineString = string.Empty;
                 // Names of 15 characters or more are printed on their own lines in chunks of up to
-                // 37. The amount and total then follow on a separate line with an empty start
+                // lineSize. The amount and total then follow on a separate line with an empty start
                 // text.
                 if(product.name.Length >= 15)
                 {
-                    foreach (string chunk in ChunksUpto(product.name, 37))
+                    foreach (string chunk in ChunksUpto(product.name, lineSize))
                     {
                         printReport.AddLine(chunk, LineAlign.Left);
                     }
@@ -932,7 +929,7 @@ namespace SeldaRo.Printing
         private static IEnumerable<string> ChunksUpto(string str, int maxChunkSize)
         {
             // The last chunk holds whatever is left over. For example, a 40-character name gives
-            // chunks of 37 and 3 characters, and an empty string gives no chunks.
+            // chunks of 33 and 7 characters, and an empty string gives no chunks.
             for (int i = 0; i < str.Length; i += maxChunkSize)
                 yield return str.Substring(i, Math.Min(maxChunkSize, str.Length - i));
         }
