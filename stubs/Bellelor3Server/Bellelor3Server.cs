@@ -260,7 +260,7 @@ namespace Bellelor3Server
                 var body = JToken.Parse(requestBody);
                 foreach (var pair in body is JArray ? body : body["data"])
                 {
-                    var slot = catalogue["slots"].FirstOrDefault(s => (long) s["id"] == (long) pair["slot_id"]) ?? throw new HttpError(404, "No such slot.");
+                    var slot = FindSlot((long) pair["slot_id"]);
                     var item = account.basket.FirstOrDefault(i => pair["ticket_id"] != null ? (long) i["id"] == (long) pair["ticket_id"] : (long) i["price_id"] == (long) pair["price_id"])
                         ?? throw new HttpError(404, "No such ticket in the basket.");
                     if (assignments.Count(a => a.slotId == (long) slot["id"]) >= (long) slot["capacity"])
@@ -318,6 +318,11 @@ namespace Bellelor3Server
                 .FirstOrDefault(p => (long) p["id"] == id) ?? throw new HttpError(404, $"No standing price {id}.");
         }
 
+        private JToken FindSlot(long id)
+        {
+            return catalogue["slots"].FirstOrDefault(s => (long) s["id"] == id) ?? throw new HttpError(404, "No such slot.");
+        }
+
         /// <summary>
         /// The order takes the whole basket: one order ticket per basket item, one ticket item with
         /// a unique code per unit. The basket is emptied; its slot assignments stay with the order.
@@ -350,7 +355,7 @@ namespace Bellelor3Server
                 }
                 var slots = assignments.Where(a => a.account == account && a.basketItemId == (long) item["id"]).GroupBy(a => a.slotId).Select(g =>
                 {
-                    var slot = catalogue["slots"].First(s => (long) s["id"] == g.Key);
+                    var slot = FindSlot(g.Key);
                     return new JObject
                     {
                         ["name"] = ((DateTime) slot["start"]).ToString("dd.MM.yyyy HH:mm") + " - " + ((DateTime) slot["end"]).ToString("HH:mm"),
