@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Script.Serialization;
 using AlteTra.DataEntities;
@@ -93,6 +94,7 @@ namespace AlteTra
 				bearerLastUsage = DateTime.Now;
 				//read response
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				BellelorOrderResponse bellelorOrderResponse = new JavaScriptSerializer().Deserialize<BellelorOrderResponse>(responseText);
 				Bellelor3Log.Log("bellelor CreateOrder() ended, response " + responseText, logPath);
 				return bellelorOrderResponse.order_id;
@@ -162,6 +164,7 @@ namespace AlteTra
 					bearerLastUsage = DateTime.Now;
 
 					string basketResponseText = new StreamReader(basketResponse.GetResponseStream()).ReadToEnd();
+					basketResponse.Close();
 					
 					//read response
 					try
@@ -180,6 +183,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				// Only a message containing "(401)" clears the bearer. Other HTTP errors keep it,
 				// so GetBearer() will not log in again before the 20-minute window runs out.
 				if (ex.Message.Contains("(401)"))
@@ -194,10 +198,11 @@ namespace AlteTra
 
 		public string GetBearer()
 		{
-			// Bearer lifetime is tracked locally. More than 20 minutes since the last successful
-			// call triggers a fresh Login(). If that login fails, the old bearer is still returned
-			// and bearerLastUsage stays unchanged, so the next call tries again.
-			if (DateTime.Now.Subtract(bearerLastUsage).TotalMinutes > 20)
+			// Bearer lifetime is tracked locally. No bearer yet, one cleared by a 401, or more than
+			// 20 minutes since the last successful call triggers a fresh Login(). If that login
+			// fails, the old bearer is still returned and bearerLastUsage stays unchanged, so the
+			// next call tries again.
+			if (bearer == null || DateTime.Now.Subtract(bearerLastUsage).TotalMinutes > 20)
 			{
 				Login();
 
@@ -218,7 +223,7 @@ namespace AlteTra
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
-			request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 
 			WebResponse order_detail = null;
 			try
@@ -233,6 +238,7 @@ namespace AlteTra
 					bearerLastUsage = DateTime.Now;
 
 					string response = new StreamReader(order_detail.GetResponseStream()).ReadToEnd();
+					order_detail.Close();
 					// obrana tady je to proto, že se API s tímto vzorem chovalo nezvykle
 					if (response.Contains("\"slots\":\"Tester Test Zona 3\\n\""))
 					{
@@ -254,6 +260,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log($"bellelor GetBellelorOrderDetail({bellelor3OrderId}) ended, " + ex.Message, logPath);
 
 			}
@@ -283,9 +290,7 @@ namespace AlteTra
 			var d2 = "2030-11-04T19:55:41Z";
 			var x = 1;
 			var limit = 1000;
-			// The path starts with '/', unlike most other calls, so server is expected without a
-			// trailing slash for this request and with one for the others.
-			var page = $"/api/1.0/tickets/events?lang={lang}&content_lang={contentLang}&since={d}&until={d2}&view={viewRole}&Page={x}&limit={limit}";
+			var page = $"api/1.0/tickets/events?lang={lang}&content_lang={contentLang}&since={d}&until={d2}&view={viewRole}&Page={x}&limit={limit}";
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
 			request.Accept = "application/json";
 			request.Method = "GET";
@@ -308,6 +313,7 @@ namespace AlteTra
 				{
 
 					string response = new StreamReader(evets_response.GetResponseStream()).ReadToEnd();
+					evets_response.Close();
 					bearerLastUsage = DateTime.Now;
 					try
 					{
@@ -323,6 +329,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				if (ex.Message.Contains("(401)"))
 				{
 					bearer = null;
@@ -346,7 +353,7 @@ namespace AlteTra
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
-			request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 
 			request.Timeout = 3000;
 
@@ -357,6 +364,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor GetEventsTicketsetsItems() ended, " + ex.Message, logPath);
 
 			}
@@ -372,6 +380,7 @@ namespace AlteTra
 
 
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				try
 				{
 					List<Bellelor3EventsTicketsetsItem> list = new JavaScriptSerializer().Deserialize<List<Bellelor3EventsTicketsetsItem>>(responseText);
@@ -395,9 +404,8 @@ namespace AlteTra
 		public Bellelor3SessionResponseObject GetSession()
 		{
 			Bellelor3Log.Log("bellelor GetSession started", logPath);
-			// The URL is built with a '/' after server, with the language as the first path
-			// segment.
-			var HttpRequest = (HttpWebRequest)WebRequest.Create(new Uri(String.Format("{0}/{1}/api/application/session/", server, lang)));
+			// The language is the first path segment after server.
+			var HttpRequest = (HttpWebRequest)WebRequest.Create(new Uri(String.Format("{0}{1}/api/application/session/", server, lang)));
 
 			HttpRequest.Method = "GET";
 			HttpRequest.PreAuthenticate = true;
@@ -414,6 +422,7 @@ namespace AlteTra
 				}
 				string HttpResponseString;
 				HttpResponseString = new StreamReader(HttpResponse.GetResponseStream()).ReadToEnd();
+				HttpResponse.Close();
 
 
 				try
@@ -477,7 +486,7 @@ namespace AlteTra
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
-			request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 			request.Timeout = 3000;
 
 			WebResponse response = null;
@@ -487,6 +496,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor GetSlots() ended, " + ex.Message, logPath);
 			}
 			if (response == null)
@@ -497,6 +507,7 @@ namespace AlteTra
 			{
 				bearerLastUsage = DateTime.Now;
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				try
 				{
 					List<Bellelor3Slot> list = new JavaScriptSerializer().Deserialize<List<Bellelor3Slot>>(responseText);
@@ -527,7 +538,7 @@ namespace AlteTra
 			tmpRequest.Method = "GET";
 
 			tmpRequest.PreAuthenticate = true;
-			tmpRequest.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			tmpRequest.Headers.Add("Authorization", "Bearer " + bearer);
 			tmpRequest.Timeout = 3000;
 
 			WebResponse tmpResponse = null;
@@ -537,6 +548,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor GetTicketSlots() ended, " + ex.Message, logPath);
 
 			}
@@ -548,6 +560,7 @@ namespace AlteTra
 			{
 				bearerLastUsage = DateTime.Now;
 				string responseText = new StreamReader(tmpResponse.GetResponseStream()).ReadToEnd();
+				tmpResponse.Close();
 				try
 				{
 					List<Bellelor3TicketSlot> list = new JavaScriptSerializer().Deserialize<List<Bellelor3TicketSlot>>(responseText);
@@ -576,7 +589,7 @@ namespace AlteTra
 			request.Accept = "application/json";
 			request.Method = "GET";
 			request.PreAuthenticate = true;
-			request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 			request.Timeout = 3000;
 
 			WebResponse response = null;
@@ -586,6 +599,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor GetZones() ended, " + ex.Message, logPath);
 			}
 			if (response == null)
@@ -596,6 +610,7 @@ namespace AlteTra
 			{
 				bearerLastUsage = DateTime.Now;
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				try
 				{
 					Bellelor3Zones z = new JavaScriptSerializer().Deserialize<Bellelor3Zones>(responseText);
@@ -624,7 +639,7 @@ namespace AlteTra
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
-			request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 			request.Timeout = 3000;
 
 			WebResponse response = null;
@@ -634,6 +649,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor Bellelor3Slot() ended, " + ex.Message, logPath);
 			}
 			if (response == null)
@@ -644,6 +660,7 @@ namespace AlteTra
 			{
 				bearerLastUsage = DateTime.Now;
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				try
 				{
 					List<Bellelor3Slot> list = new JavaScriptSerializer().Deserialize<List<Bellelor3Slot>>(responseText);
@@ -707,6 +724,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				// The whole exception is logged, including its stack trace, not only the message.
 				Bellelor3Log.Log("bellelor Login() ended: " + ex, logPath);
 
@@ -719,6 +737,7 @@ namespace AlteTra
 			}
 			//read response
 			string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+			response.Close();
 			// A successful login answers with an empty JSON object. Any other body, even an HTTP
 			// 200, counts as a failed login, and the current bearer is kept.
 			if (responseText != "{}")
@@ -809,6 +828,7 @@ namespace AlteTra
 				bearerLastUsage = DateTime.Now;
 				//read response
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				// Besides an empty JSON object, a body containing this notice text also counts as
 				// success. Anything else returns false even with an HTTP success status.
 				if (responseText != "{}" && !responseText.Contains("Deprecated: Creation of dynamic"))
@@ -866,7 +886,7 @@ namespace AlteTra
 			Bellelor3Log.Log($"bellelor GetEventDetail {event_id} started", logPath);
 
 
-			var page = $"/api/1.0/tickets/event/{event_id}/?lang={lang}&view={viewRole}";
+			var page = $"api/1.0/tickets/event/{event_id}/?lang={lang}&view={viewRole}";
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
 			request.Accept = "application/json";
 			request.Method = "GET";
@@ -886,6 +906,7 @@ namespace AlteTra
 				{
 
 					string response = new StreamReader(evetDetail_response.GetResponseStream()).ReadToEnd();
+					evetDetail_response.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 					try
@@ -900,6 +921,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				if (ex.Message.Contains("(401)"))
 				{
 					bearer = null;
@@ -917,7 +939,8 @@ namespace AlteTra
 		/// Insert item to the cart
 		/// </summary>
 		/// <param name="jsonForWeb"></param>
-		public void PostIntoBasket(string jsonForWeb)
+		/// <returns>false when the request fails or the server refuses it</returns>
+		public bool PostIntoBasket(string jsonForWeb)
 		{
 			Bellelor3Log.Log("bellelor AddToBasketJson(json) start", logPath);
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"api/1.0/orders/basket/?view={viewRole}&lang={lang}"));
@@ -939,6 +962,7 @@ namespace AlteTra
 			catch (Exception ex)
 			{
 				Bellelor3Log.Log("bellelor AddToBasketJson(json) ended, json: " + jsonForWeb + ", " + ex.Message, logPath);
+				return false;
 			}
 
 			WebResponse response = null;
@@ -948,6 +972,7 @@ namespace AlteTra
 				if (response == null)
 				{
 					Bellelor3Log.Log("bellelor AddToBasketJson(json) ended, Response null, json: " + jsonForWeb, logPath);
+					return false;
 				}
 				else
 				{
@@ -955,15 +980,18 @@ namespace AlteTra
 					bearerLastUsage = DateTime.Now;
 					//read response
 					string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+					response.Close();
 					// This success path logs the same "Response null" wording as the null case.
 					// Only the appended response text tells them apart.
 					Bellelor3Log.Log("bellelor AddToBasketJson(json) ended, Response null, json: " + jsonForWeb + ", response: " + responseText, logPath);
+					return true;
 				}
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor AddToBasketJson(json) ended, json: " + jsonForWeb + ", " + ex.Message, logPath);
-
+				return false;
 			}
 		}
 
@@ -1010,12 +1038,14 @@ namespace AlteTra
 				bearerLastUsage = DateTime.Now;
 				//read response
 				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				Bellelor3Log.Log("bellelor PostTicketSlots(json) ended, json: " + jsonForWeb + ", response: " + responseText, logPath);
 				return true;
 
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor PostTicketSlots(json) ended, json: " + jsonForWeb + ", " + ex.Message, logPath);
 				return false;
 			}
@@ -1051,11 +1081,13 @@ namespace AlteTra
 					bearerLastUsage = DateTime.Now;
 					//read response
 					string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+					response.Close();
 					Bellelor3Log.Log("bellelor ClearBasket ended, response: " + responseText, logPath);
 				}
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				Bellelor3Log.Log("bellelor ClearBasketwd ended" + ex.Message, logPath);
 				return false;
 			}
@@ -1074,7 +1106,7 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor GetSeatsOfEventId " + event_id + " started", logPath);
 
 
-			var page = $"/{lang}/api/tickets/seats/{event_id}?view={viewRole}";
+			var page = $"{lang}/api/tickets/seats/{event_id}?view={viewRole}";
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
 			request.Accept = "application/json";
 			request.Method = "GET";
@@ -1094,13 +1126,13 @@ namespace AlteTra
 				{
 
 					string response = new StreamReader(resp_response.GetResponseStream()).ReadToEnd();
+					resp_response.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 
-					// Every '-' in the whole body becomes '_', keys and values alike, including
-					// negative numbers and dates inside strings. Whoever reads the result must
-					// expect the changed text.
-					response = response.Replace("-", "_");
+					// Every '-' in a key becomes '_'. Values, such as negative numbers and dates, keep
+					// their text.
+					response = Regex.Replace(response, "\"[^\"]*\"\\s*:", key => key.Value.Replace("-", "_"));
 
 					try
 					{
@@ -1114,6 +1146,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				if (ex.Message.Contains("(401)"))
 				{
 					bearer = null;
@@ -1143,7 +1176,7 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor DeleteFromBasket " + id + " started", logPath);
 
 
-			var page = $"/api/1.0/orders/basket/{id}/?lang={lang}&view={viewRole}";
+			var page = $"api/1.0/orders/basket/{id}/?lang={lang}&view={viewRole}";
 			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
 			request.Accept = "application/json";
 			request.Method = "DELETE";
@@ -1163,6 +1196,7 @@ namespace AlteTra
 				{
 
 					string response = new StreamReader(resp_response.GetResponseStream()).ReadToEnd();
+					resp_response.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 
@@ -1172,6 +1206,7 @@ namespace AlteTra
 			}
 			catch (WebException ex)
 			{
+				ex.Response?.Close();
 				if (ex.Message.Contains("(401)"))
 				{
 					bearer = null;

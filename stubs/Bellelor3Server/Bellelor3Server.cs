@@ -101,8 +101,7 @@ namespace Bellelor3Server
 
         private string Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
-            // The connector builds some URLs as server + "/api...", so doubled slashes are collapsed.
-            string path = Regex.Replace(request.Url.AbsolutePath, "/{2,}", "/").TrimEnd('/');
+            string path = request.Url.AbsolutePath.TrimEnd('/');
             string method = request.HttpMethod;
             string requestBody = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
 

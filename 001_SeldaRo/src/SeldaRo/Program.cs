@@ -294,7 +294,7 @@ namespace SeldaRo
                     {
                         localBasket.items.Add(new LocalBasketItem { price_id = int.Parse(priceAmount[0]), amount = int.Parse(priceAmount[1]) });
                     }
-                    shop.PostIntoBasket(localBasket.GetJson());
+                    Answer(shop.PostIntoBasket(localBasket.GetJson()));
                     return ShowBasket();
                 case "basket remove" when args.Length == 3:
                     shop.DeleteFromBasket(int.Parse(args[2]));

@@ -85,6 +85,7 @@ namespace SeldaRo.Tests
             connector.GetBearer();
             Assert.Equal("cancelled", connector.GetBellelorOrderDetail(1).status);
 
+            Assert.Equal(1, Run("basket", "add", "999:1").code);
             var emptyBasket = Run("order", "cash", "jan@example.cz", "Jan", "Novák", "777");
             Assert.Equal(1, emptyBasket.code);
             Assert.Contains("The shop refused", emptyBasket.error);

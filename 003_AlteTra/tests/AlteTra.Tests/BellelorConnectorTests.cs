@@ -86,8 +86,9 @@ namespace AlteTra.Tests
         public void BasketAddRemoveClearAndSlots()
         {
             var connector = SignedIn();
-            connector.PostIntoBasket(new LocalBasket { items = { new LocalBasketItem { price_id = 200, amount = 2 }, new LocalBasketItem { price_id = 100, amount = 1 } } }.GetJson());
-            connector.PostIntoBasket(Basket(200, 1));
+            Assert.True(connector.PostIntoBasket(new LocalBasket { items = { new LocalBasketItem { price_id = 200, amount = 2 }, new LocalBasketItem { price_id = 100, amount = 1 } } }.GetJson()));
+            Assert.True(connector.PostIntoBasket(Basket(200, 1)));
+            Assert.False(connector.PostIntoBasket(Basket(999, 1)));
 
             var items = connector.GetBasket().items;
             Assert.Equal(new[] { ("Prohlídka dospělý", 3, 121m, 100m), ("Plné vstupné", 1, 250m, 225.23m) }, items.Select(i => (i.name, i.units, i.price, i.no_vat_price)));
@@ -136,14 +137,16 @@ namespace AlteTra.Tests
         }
 
         [Fact]
-        public void UnknownBearerIsCleared()
+        public void UnknownBearerIsClearedAndSignedInAgain()
         {
             var connector = SignedIn();
             server.Dispose();
             server = new Bellelor3Server.Bellelor3Server(prefix);
 
             Assert.Null(connector.GetBasket());
-            Assert.Null(connector.GetBearer());
+            Assert.Null(connector.GetBellelorOrderDetail(1));
+            Assert.NotNull(connector.GetBearer());
+            Assert.NotNull(connector.GetBasket());
         }
 
         [Fact]
