@@ -63,12 +63,15 @@ namespace SeldaRo
         {
             // ExecuteScalar returns null when no row matches, which is how a file without a
             // version row is detected.
-            var current = new SQLiteCommand("SELECT Version FROM DbVersion WHERE Id = 1", conn).ExecuteScalar();
+            var select = new SQLiteCommand("SELECT Version FROM DbVersion WHERE Id = 1", conn);
+            var current = select.ExecuteScalar();
+            select.Dispose();
             if (current == null)
             {
                 var insert = new SQLiteCommand("INSERT INTO DbVersion (Id, Version) VALUES (1, @version)", conn);
                 insert.Parameters.AddWithValue("@version", CurrentDbVersion);
                 insert.ExecuteNonQuery();
+                insert.Dispose();
             }
 
             // A missing version row counts as version 0, so every migration below runs on a new
@@ -103,6 +106,7 @@ namespace SeldaRo
             var update = new SQLiteCommand("UPDATE DbVersion SET Version = @v WHERE Id = 1", conn);
             update.Parameters.AddWithValue("@v", dbVersion);
             update.ExecuteNonQuery();
+            update.Dispose();
         }
         /// <summary>
         /// Stores one row per ticket to print, linked to its receipt by receipt_id.

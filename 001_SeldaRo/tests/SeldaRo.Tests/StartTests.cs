@@ -44,11 +44,12 @@ namespace SeldaRo.Tests
         }
 
         [Fact]
-        public void ReprintPrintsLastReceiptAgain()
+        public void ReprintPrintsLastReceiptAgainWithLogo()
         {
             Assert.Equal(0, Run("set", "printReceipts", "false").code);
             Run("sell", "card", "Káva;3;40;12");
             Assert.Equal(0, Run("set", "printReceipts", "true").code);
+            using (var logo = new System.Drawing.Bitmap(40, 10)) logo.Save("AppData/logo.png", System.Drawing.Imaging.ImageFormat.Png);
 
             var pdf = RunPrinting(1, "reprint")[0];
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -111,6 +112,7 @@ namespace SeldaRo.Printing
                     int height = (int)(width * ((decimal)logo.Height / (decimal)logo.Width));
 
                     ev.Graphics.DrawImage(logo, x, ySpace, width, height);
+                    logo.Dispose();
                     y += height + ySpace;
                 }
 
@@ -119,7 +121,9 @@ namespace SeldaRo.Printing
 
                 // Trims the bottom 7 pixels off the generated QR bitmap. The code text drawn below
                 // therefore sits closer to the QR modules.
+                var qrCodeUncropped = qrCodeGraphic;
                 qrCodeGraphic = CropImage((Bitmap)qrCodeGraphic, new Rectangle(new Point(0, 0), new Size(qrCodeGraphic.Width, qrCodeGraphic.Height - 7)));
+                qrCodeUncropped.Dispose();
 
                 // Places the QR code at a fixed height of ySpace + 203, whether or not a logo was
                 // drawn. It is centred on the paper width, then pushed 35 units to the right.
@@ -135,6 +139,7 @@ namespace SeldaRo.Printing
                 SizeF size = ev.Graphics.MeasureString(code, fontCode);
 
                 ev.Graphics.DrawString(code, fontCode, Brushes.Black, qrPosition.X + 8, qrPosition.Y + qrCodeGraphic.Height, new StringFormat());
+                qrCodeGraphic.Dispose();
 
                 y += 10;
                 Font font = new Font("Arial", 7);
@@ -293,12 +298,12 @@ namespace SeldaRo.Printing
 
                     // A "{FS:n}" prefix sets the font size for this layout line. The size carries
                     // over to the wrapped continuation pieces of the same line, because fontSize
-                    // is declared outside the do-while. If the parse fails, TryParse leaves
-                    // fontSize at 0.
+                    // is declared outside the do-while. The size is written with a decimal point;
+                    // a size that does not parse keeps fontSize at 10.
                     if (tmpLine.StartsWith("{FS:"))
                     {
                         int endOfFontSize = line.IndexOf('}');
-                        float.TryParse(tmpLine.Substring(4, endOfFontSize - 4), out fontSize);
+                        if (float.TryParse(tmpLine.Substring(4, endOfFontSize - 4), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedSize)) fontSize = parsedSize;
                         tmpLine = tmpLine.Substring(endOfFontSize + 1);
                     }
 
@@ -339,6 +344,7 @@ namespace SeldaRo.Printing
 
                     ev.Graphics.DrawString(tmpLine, fontCurr, Brushes.Black, currX, y, new StringFormat());
                     y += (int)fontCurr.GetHeight(ev.Graphics);
+                    fontCurr.Dispose();
                 } while (tmpLineNext != null);
             }
 
@@ -382,7 +388,7 @@ namespace SeldaRo.Printing
                         if (tmpLine.StartsWith("{FS:"))
                         {
                             int endOfFontSize = line.IndexOf('}');
-                            float.TryParse(tmpLine.Substring(4, endOfFontSize - 4), out fontSize);
+                            if (float.TryParse(tmpLine.Substring(4, endOfFontSize - 4), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedSize)) fontSize = parsedSize;
                             tmpLine = tmpLine.Substring(endOfFontSize + 1);
                         }
 
@@ -413,6 +419,7 @@ namespace SeldaRo.Printing
 
                         ev.Graphics.DrawString(tmpLine, fontCurr, Brushes.Black, currX, y, new StringFormat());
                         y += (int)fontCurr.GetHeight(ev.Graphics);
+                        fontCurr.Dispose();
                     } while (tmpLineNext != null);
                 }
 
@@ -442,6 +449,7 @@ namespace SeldaRo.Printing
                     g.ResetTransform();
                 }
             }
+            qrCodeGraphic.Dispose();
             ev.HasMorePages = false;
         }
 
@@ -732,6 +740,7 @@ namespace SeldaRo.Printing
                 ev.Graphics.DrawImage(logo, logoPosition);
 
                 y = y + logo.Height + 50;
+                logo.Dispose();
             }
 
             if (File.Exists("AppData/logo.jpg"))
@@ -743,16 +752,18 @@ namespace SeldaRo.Printing
                 ev.Graphics.DrawImage(logo, logoPosition);
 
                 y = y + logo.Height + 50;
+                logo.Dispose();
             }
 
             if (File.Exists("AppData/logo.png"))
             {
-                System.Drawing.Image logo = System.Drawing.Image.FromFile("AppData\\logo.png");
+                System.Drawing.Image logo = System.Drawing.Image.FromFile("AppData/logo.png");
 
                 int width = 270;
                 int height = (int)(width * ((decimal)logo.Height / (decimal)logo.Width));
 
                 ev.Graphics.DrawImage(logo, x, y, width, height);
+                logo.Dispose();
 
                 y = y + height;
             }
