@@ -21,9 +21,9 @@ namespace AlteTra
                 try
                 {
                     // A new file per calendar day; append mode creates it when absent.
-                    using (var dzienników = new StreamWriter(path + @"\bellelor_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt", append: true))
+                    using (var writer = new StreamWriter(path + @"\bellelor_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt", append: true))
                     {
-                        dzienników.WriteLine("{0}: {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), text);
+                        writer.WriteLine("{0}: {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), text);
                     }
                     break;
                 }

@@ -225,11 +225,11 @@ namespace AlteTra
 			request.PreAuthenticate = true;
 			request.Headers.Add("Authorization", "Bearer " + bearer);
 
-			WebResponse order_detail = null;
+			WebResponse orderDetailResponse = null;
 			try
 			{
-				order_detail = request.GetResponse();
-				if (order_detail == null)
+				orderDetailResponse = request.GetResponse();
+				if (orderDetailResponse == null)
 				{
 					Bellelor3Log.Log($"bellelor GetBellelorOrderDetail({bellelor3OrderId}) ended, response null", logPath);
 				}
@@ -237,8 +237,8 @@ namespace AlteTra
 				{
 					bearerLastUsage = DateTime.Now;
 
-					string response = new StreamReader(order_detail.GetResponseStream()).ReadToEnd();
-					order_detail.Close();
+					string response = new StreamReader(orderDetailResponse.GetResponseStream()).ReadToEnd();
+					orderDetailResponse.Close();
 					// obrana tady je to proto, že se API s tímto vzorem chovalo nezvykle
 					if (response.Contains("\"slots\":\"Tester Test Zona 3\\n\""))
 					{
@@ -286,12 +286,12 @@ namespace AlteTra
 
 			// The fixed since/until window and a single page limited to 1000 mean events outside
 			// that window, or beyond the first 1000, are never returned.
-			var d = "2009-11-04T19:55:41Z";
-			var d2 = "2030-11-04T19:55:41Z";
-			var x = 1;
+			var since = "2009-11-04T19:55:41Z";
+			var until = "2030-11-04T19:55:41Z";
+			var pageNumber = 1;
 			var limit = 1000;
-			var page = $"api/1.0/tickets/events?lang={lang}&content_lang={contentLang}&since={d}&until={d2}&view={viewRole}&Page={x}&limit={limit}";
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
+			var path = $"api/1.0/tickets/events?lang={lang}&content_lang={contentLang}&since={since}&until={until}&view={viewRole}&Page={pageNumber}&limit={limit}";
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + path));
 			request.Accept = "application/json";
 			request.Method = "GET";
 
@@ -301,19 +301,19 @@ namespace AlteTra
 			// HttpWebRequest default.
 			request.Timeout = 3000;
 
-			WebResponse evets_response = null;
+			WebResponse eventsResponse = null;
 			try
 			{
-				evets_response = request.GetResponse();
-				if (evets_response == null)
+				eventsResponse = request.GetResponse();
+				if (eventsResponse == null)
 				{
 					Bellelor3Log.Log("bellelor GetBellelorEvents ended with exception - null response", logPath);
 				}
 				else
 				{
 
-					string response = new StreamReader(evets_response.GetResponseStream()).ReadToEnd();
-					evets_response.Close();
+					string response = new StreamReader(eventsResponse.GetResponseStream()).ReadToEnd();
+					eventsResponse.Close();
 					bearerLastUsage = DateTime.Now;
 					try
 					{
@@ -405,30 +405,29 @@ namespace AlteTra
 		{
 			Bellelor3Log.Log("bellelor GetSession started", logPath);
 			// The language is the first path segment after server.
-			var HttpRequest = (HttpWebRequest)WebRequest.Create(new Uri(String.Format("{0}{1}/api/application/session/", server, lang)));
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(String.Format("{0}{1}/api/application/session/", server, lang)));
 
-			HttpRequest.Method = "GET";
-			HttpRequest.PreAuthenticate = true;
-			HttpRequest.Headers.Add("Authorization", "Bearer " + bearer);
+			request.Method = "GET";
+			request.PreAuthenticate = true;
+			request.Headers.Add("Authorization", "Bearer " + bearer);
 
-			WebResponse HttpResponse = null;
+			WebResponse response = null;
 			try
 			{
-				HttpResponse = HttpRequest.GetResponse();
-				if (HttpResponse == null)
+				response = request.GetResponse();
+				if (response == null)
 				{
 					Bellelor3Log.Log("bellelor GetSession: response null", logPath);
 					return null;
 				}
-				string HttpResponseString;
-				HttpResponseString = new StreamReader(HttpResponse.GetResponseStream()).ReadToEnd();
-				HttpResponse.Close();
+				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 
 
 				try
 				{
-					Bellelor3SessionResponseObject finalObject = new JavaScriptSerializer().Deserialize<Bellelor3SessionResponseObject>(HttpResponseString);
-					return finalObject;
+					Bellelor3SessionResponseObject session = new JavaScriptSerializer().Deserialize<Bellelor3SessionResponseObject>(responseText);
+					return session;
 				}
 				catch (ArgumentException ex)
 				{
@@ -533,18 +532,18 @@ namespace AlteTra
 		{
 			Bellelor3Log.Log("bellelor GetTicketSlots() start", logPath);
 
-			var tmpRequest = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/tickets-slots?lang={lang}&view={viewRole}"));
-			tmpRequest.Accept = "application/json";
-			tmpRequest.Method = "GET";
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/tickets-slots?lang={lang}&view={viewRole}"));
+			request.Accept = "application/json";
+			request.Method = "GET";
 
-			tmpRequest.PreAuthenticate = true;
-			tmpRequest.Headers.Add("Authorization", "Bearer " + bearer);
-			tmpRequest.Timeout = 3000;
+			request.PreAuthenticate = true;
+			request.Headers.Add("Authorization", "Bearer " + bearer);
+			request.Timeout = 3000;
 
-			WebResponse tmpResponse = null;
+			WebResponse response = null;
 			try
 			{
-				tmpResponse = tmpRequest.GetResponse();
+				response = request.GetResponse();
 			}
 			catch (WebException ex)
 			{
@@ -552,15 +551,15 @@ namespace AlteTra
 				Bellelor3Log.Log("bellelor GetTicketSlots() ended, " + ex.Message, logPath);
 
 			}
-			if (tmpResponse == null)
+			if (response == null)
 			{
 				Bellelor3Log.Log("bellelor GetTicketSlots() ended, response null", logPath);
 			}
 			else
 			{
 				bearerLastUsage = DateTime.Now;
-				string responseText = new StreamReader(tmpResponse.GetResponseStream()).ReadToEnd();
-				tmpResponse.Close();
+				string responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response.Close();
 				try
 				{
 					List<Bellelor3TicketSlot> list = new JavaScriptSerializer().Deserialize<List<Bellelor3TicketSlot>>(responseText);
@@ -585,7 +584,7 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor GetZones() start", logPath);
 
 			// Zones are always asked for with the "web" view, not the configured role.
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/zones?lang={lang}&view={"web"}"));
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/zones?lang={lang}&view=web"));
 			request.Accept = "application/json";
 			request.Method = "GET";
 			request.PreAuthenticate = true;
@@ -613,9 +612,9 @@ namespace AlteTra
 				response.Close();
 				try
 				{
-					Bellelor3Zones z = new JavaScriptSerializer().Deserialize<Bellelor3Zones>(responseText);
+					Bellelor3Zones zones = new JavaScriptSerializer().Deserialize<Bellelor3Zones>(responseText);
 					Bellelor3Log.Log("bellelor GetZones() ended, response parsed.", logPath);
-					return z;
+					return zones;
 				}
 				catch (Exception ex)
 				{
@@ -634,7 +633,7 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor Bellelor3Slot() start", logPath);
 			// Unlike GetSlots(List<long>), this asks for all slots in the "web" view, ordered by
 			// start.
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/slots?lang={lang}&view={"web"}&order_by=start"));
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"apiv2/public/slots?lang={lang}&view=web&order_by=start"));
 			request.Accept = "application/json";
 			request.Method = "GET";
 
@@ -699,7 +698,7 @@ namespace AlteTra
 			if (bearer != null)
 			{
 				request.PreAuthenticate = true;
-				request.Headers.Add("Authorization", "Bearer " + bearer.ToString());
+				request.Headers.Add("Authorization", "Bearer " + bearer);
 			}
 
 			// The body is encoded as UTF-8 to match the charset named in ContentType.
@@ -747,22 +746,22 @@ namespace AlteTra
 				return false;
 			}
 
-			string Set_Cookie = ((HttpWebResponse)response).Headers.Get("Set-Cookie");
+			string setCookie = ((HttpWebResponse)response).Headers.Get("Set-Cookie");
 			// The cookie value is URL-decoded before splitting, so the stored bearer is the
 			// decoded token that is later sent in the Authorization header.
-			Set_Cookie = HttpUtility.UrlDecode(Set_Cookie);
+			setCookie = HttpUtility.UrlDecode(setCookie);
 			// The decoded Set-Cookie value is split on both '=' and ';', so "name=token; path=/"
 			// gives ["name", "token", " path", "/"] and index 1 is the token. At least three parts
 			// are required, so a cookie with no attribute after the value is rejected.
-			string[] resp = Set_Cookie.Split(new char[] { '=', ';' });
-			if (resp.Length >= 3)
+			string[] cookieParts = setCookie.Split(new char[] { '=', ';' });
+			if (cookieParts.Length >= 3)
 			{
-				bearer = resp[1];
+				bearer = cookieParts[1];
 				Bellelor3Log.Log("bellelor Login() ended, bearer: ******", logPath);
 				bearerLastUsage = DateTime.Now;
 				return true;
 			}
-			Bellelor3Log.Log("bellelor Login() ended, Set-Cookie wrong format: " + Set_Cookie, logPath);
+			Bellelor3Log.Log("bellelor Login() ended, Set-Cookie wrong format: " + setCookie, logPath);
 			return false;
 		}
 
@@ -886,27 +885,27 @@ namespace AlteTra
 			Bellelor3Log.Log($"bellelor GetEventDetail {event_id} started", logPath);
 
 
-			var page = $"api/1.0/tickets/event/{event_id}/?lang={lang}&view={viewRole}";
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
+			var path = $"api/1.0/tickets/event/{event_id}/?lang={lang}&view={viewRole}";
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + path));
 			request.Accept = "application/json";
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
 			request.Headers.Add("Authorization", "Bearer " + bearer);
 
-			WebResponse evetDetail_response = null;
+			WebResponse eventDetailResponse = null;
 			try
 			{
-				evetDetail_response = request.GetResponse();
-				if (evetDetail_response == null)
+				eventDetailResponse = request.GetResponse();
+				if (eventDetailResponse == null)
 				{
 					Bellelor3Log.Log("bellelor GetEventDetail ended with exception - null response", logPath);
 				}
 				else
 				{
 
-					string response = new StreamReader(evetDetail_response.GetResponseStream()).ReadToEnd();
-					evetDetail_response.Close();
+					string response = new StreamReader(eventDetailResponse.GetResponseStream()).ReadToEnd();
+					eventDetailResponse.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 					try
@@ -1059,7 +1058,7 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor ClearBasket start", logPath);
 			// The basket item id -1 addresses the whole basket. Language and view are fixed to
 			// "cs" and "web" here, not taken from the settings.
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + $"api/1.0/orders/basket/{-1}/?lang=cs&view=web"));
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + "api/1.0/orders/basket/-1/?lang=cs&view=web"));
 			request.Accept = "application/json";
 			request.Method = "DELETE";
 
@@ -1106,27 +1105,27 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor GetSeatsOfEventId " + event_id + " started", logPath);
 
 
-			var page = $"{lang}/api/tickets/seats/{event_id}?view={viewRole}";
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
+			var path = $"{lang}/api/tickets/seats/{event_id}?view={viewRole}";
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + path));
 			request.Accept = "application/json";
 			request.Method = "GET";
 
 			request.PreAuthenticate = true;
 			request.Headers.Add("Authorization", "Bearer " + bearer);
 
-			WebResponse resp_response = null;
+			WebResponse seatsResponse = null;
 			try
 			{
-				resp_response = request.GetResponse();
-				if (resp_response == null)
+				seatsResponse = request.GetResponse();
+				if (seatsResponse == null)
 				{
 					Bellelor3Log.Log("bellelor GetSeatsOfEventId ended with exception - null response", logPath);
 				}
 				else
 				{
 
-					string response = new StreamReader(resp_response.GetResponseStream()).ReadToEnd();
-					resp_response.Close();
+					string response = new StreamReader(seatsResponse.GetResponseStream()).ReadToEnd();
+					seatsResponse.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 
@@ -1176,27 +1175,27 @@ namespace AlteTra
 			Bellelor3Log.Log("bellelor DeleteFromBasket " + id + " started", logPath);
 
 
-			var page = $"api/1.0/orders/basket/{id}/?lang={lang}&view={viewRole}";
-			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + page));
+			var path = $"api/1.0/orders/basket/{id}/?lang={lang}&view={viewRole}";
+			var request = (HttpWebRequest)WebRequest.Create(new Uri(server + path));
 			request.Accept = "application/json";
 			request.Method = "DELETE";
 
 			request.PreAuthenticate = true;
 			request.Headers.Add("Authorization", "Bearer " + bearer);
 
-			WebResponse resp_response = null;
+			WebResponse deleteResponse = null;
 			try
 			{
-				resp_response = request.GetResponse();
-				if (resp_response == null)
+				deleteResponse = request.GetResponse();
+				if (deleteResponse == null)
 				{
 					Bellelor3Log.Log("bellelor DeleteFromBasket ended with exception - null response", logPath);
 				}
 				else
 				{
 
-					string response = new StreamReader(resp_response.GetResponseStream()).ReadToEnd();
-					resp_response.Close();
+					string response = new StreamReader(deleteResponse.GetResponseStream()).ReadToEnd();
+					deleteResponse.Close();
 					// obnovi bearer
 					bearerLastUsage = DateTime.Now;
 
