@@ -72,11 +72,10 @@ namespace DotNetBrowser.Internals.Binaries
         public static Metadata Deserialize(Stream stream)
         {
             var result = new Metadata();
-            Stream stream1 = stream;
             var xmlReaderSettings = new XmlReaderSettings();
             xmlReaderSettings.IgnoreComments = true;
             xmlReaderSettings.IgnoreWhitespace = true;
-            using (XmlReader xmlReader = XmlReader.Create(stream1, xmlReaderSettings))
+            using (XmlReader xmlReader = XmlReader.Create(stream, xmlReaderSettings))
             {
                 xmlReader.MoveToContent();
                 while (!xmlReader.EOF)

@@ -64,7 +64,7 @@ namespace DotNetBrowser.Internals.Binaries.Compression
                         // descended into rather than listed.
                         if (!additionalInfo.IsSymlink || string.IsNullOrEmpty(additionalInfo.SymlinkPath))
                         {
-                            throw new System.InvalidOperationException(
+                            throw new InvalidOperationException(
                                 $"'{entry}' is a directory symlink, but the additional metadata carries no link " +
                                 $"target for it. Storing it as a regular file would flatten the link and break the " +
                                 $"directory layout.");
