@@ -232,7 +232,7 @@ SELECT last_insert_rowid();
                 }
             }
         }
-        public void ReceiptForPrintInsert(TicketForPrinting ticketForPrinting)
+        public void TicketForPrintingInsert(TicketForPrinting ticketForPrinting)
         {
             using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
             {
@@ -381,7 +381,7 @@ SELECT last_insert_rowid();
                             shift_id = reader.GetInt32(1),
                             number = reader.GetInt32(2),
                             payment_method = reader.GetString(3),
-                            createdOn = DateTime.Parse(reader.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind)
+                            createdOn = DateTime.Parse(reader.GetString(4), null, DateTimeStyles.RoundtripKind)
                         };
                     }
                 }
@@ -499,7 +499,7 @@ SELECT last_insert_rowid();
                                 shift_id = reader.GetInt64(1),
                                 number = reader.GetInt64(2),
                                 payment_method = reader.GetString(3),
-                                createdOn = DateTime.Parse(reader.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind)
+                                createdOn = DateTime.Parse(reader.GetString(4), null, DateTimeStyles.RoundtripKind)
                             };
                         }
                     }
@@ -646,7 +646,7 @@ WHERE id = @id;
                             shift_id = reader.GetInt64(1),
                             number = reader.GetInt64(2),
                             payment_method = reader.GetString(3),
-                            createdOn = DateTime.Parse(reader.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind)
+                            createdOn = DateTime.Parse(reader.GetString(4), null, DateTimeStyles.RoundtripKind)
                         };
                     }
                 }

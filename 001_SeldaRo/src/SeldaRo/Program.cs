@@ -411,7 +411,7 @@ namespace SeldaRo
                 eventStart = t.ticket.GetEventStart(),
                 ticketLayout = ticketLayout
             }).ToList();
-            tickets.ForEach(db.ReceiptForPrintInsert);
+            tickets.ForEach(db.TicketForPrintingInsert);
 
             printingManager.PrintReceipt(receipt.id, db);
             tickets.ForEach(printingManager.PrintTicket);

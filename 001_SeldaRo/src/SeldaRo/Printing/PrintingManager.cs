@@ -1,4 +1,3 @@
-using SeldaRo;
 using SeldaRo.DataClasses;
 using System;
 using System.Collections.Generic;
@@ -105,11 +104,11 @@ namespace SeldaRo.Printing
                 //logo
                 if (File.Exists("ticket-logo.png"))
                 {
-                    System.Drawing.Image logo = System.Drawing.Image.FromFile("ticket-logo.png");
+                    Image logo = Image.FromFile("ticket-logo.png");
                     int width = ev.PageSettings.PaperSize.Width;
                     // Scales the logo to the full paper width and keeps its aspect ratio. For
                     // example, a 400x100 logo on paper 208 wide is drawn 52 units high.
-                    int height = (int)(width * ((decimal)logo.Height / (decimal)logo.Width));
+                    int height = (int)(width * ((decimal)logo.Height / logo.Width));
 
                     ev.Graphics.DrawImage(logo, x, ySpace, width, height);
                     logo.Dispose();
@@ -566,7 +565,7 @@ namespace SeldaRo.Printing
             lines.Add(new PrintLine(font, "", LineAlign.Center, lineSize));
 
             lines.Add(new PrintLine(font, "Číslo: " + receiptForPrinting.receipt.number.ToString("000000"), LineAlign.Left, lineSize));
-            lines.Add(new PrintLine(font, receiptForPrinting.receipt.createdOn.ToString("dd.MM.yyyy HH:mm:ss") ?? "", LineAlign.Left, lineSize));
+            lines.Add(new PrintLine(font, receiptForPrinting.receipt.createdOn.ToString("dd.MM.yyyy HH:mm:ss"), LineAlign.Left, lineSize));
 
             string hyphenText = "";
             for (int i = 0; i < lineSize; i++)
@@ -693,9 +692,6 @@ namespace SeldaRo.Printing
 
             foreach (var vatTax in listVatTaxes)
             {
-                string vatRow = string.Empty;
-                vatRow += FillToSizeFromLeft(vatTax.name, 20);
-
                 lines.Add(new PrintLine(font, returnJoinedStartEnd(vatTax.name, (vatTax.taxBase.ToString("0.00") + FillToSizeFromLeft(vatTax.tax.ToString("0.00") + " CZK", 16)), lineSize), LineAlign.Left, lineSize));
             }
 
@@ -710,20 +706,20 @@ namespace SeldaRo.Printing
 
             lines.Add(new PrintLine(font, hyphenText, LineAlign.Center, lineSize));
 
-            string stringFotter = "seldaro.cz";
+            string stringFooter = "seldaro.cz";
             // The footer puts the site text on the left and the assembly version on the right,
             // padded to fill 33 characters.
             string appVersionText = GetAppVersion();
 
-            string fillingsFotter = "";
-            for (int i = 0; i < lineSize - appVersionText.Length - stringFotter.Length; i++)
+            string fillingsFooter = "";
+            for (int i = 0; i < lineSize - appVersionText.Length - stringFooter.Length; i++)
             {
-                fillingsFotter += " ";
+                fillingsFooter += " ";
             }
 
-            stringFotter = stringFotter + fillingsFotter + appVersionText;
+            stringFooter = stringFooter + fillingsFooter + appVersionText;
 
-            lines.Add(new PrintLine(font, stringFotter, LineAlign.Left, lineSize));
+            lines.Add(new PrintLine(font, stringFooter, LineAlign.Left, lineSize));
 
             float x = 0;
             int y = 0;
@@ -733,7 +729,7 @@ namespace SeldaRo.Printing
             // at their native size, each followed by a 50-unit gap.
             if (File.Exists("images/print/logo/logo.jpg"))
             {
-                System.Drawing.Image logo = System.Drawing.Image.FromFile("images/print/logo/logo.jpg");
+                Image logo = Image.FromFile("images/print/logo/logo.jpg");
 
                 Point logoPosition = new Point((int)x, y);
 
@@ -745,7 +741,7 @@ namespace SeldaRo.Printing
 
             if (File.Exists("AppData/logo.jpg"))
             {
-                System.Drawing.Image logo = System.Drawing.Image.FromFile("AppData/logo.jpg");
+                Image logo = Image.FromFile("AppData/logo.jpg");
 
                 Point logoPosition = new Point((int)x, y);
 
@@ -757,10 +753,10 @@ namespace SeldaRo.Printing
 
             if (File.Exists("AppData/logo.png"))
             {
-                System.Drawing.Image logo = System.Drawing.Image.FromFile("AppData/logo.png");
+                Image logo = Image.FromFile("AppData/logo.png");
 
                 int width = 270;
-                int height = (int)(width * ((decimal)logo.Height / (decimal)logo.Width));
+                int height = (int)(width * ((decimal)logo.Height / logo.Width));
 
                 ev.Graphics.DrawImage(logo, x, y, width, height);
                 logo.Dispose();
@@ -821,7 +817,7 @@ namespace SeldaRo.Printing
             printReport.AddLine("Datum, čas tisku: " + DateTime.Now, LineAlign.Left);
             printReport.AddLine("Začátek směny: " + shiftReportForPrinting.shift.createdOn, LineAlign.Left);
             printReport.AddLine("Konec směny: " + shiftReportForPrinting.shift.closedOn, LineAlign.Left);
-            printReport.AddLine($"Vytvořeno na SeldaRo", LineAlign.Left);
+            printReport.AddLine("Vytvořeno na SeldaRo", LineAlign.Left);
             printReport.AddFilledLine('*');
             printReport.AddLine("Prodeje zboží (kusů, celkem)", LineAlign.Left);
             printReport.AddFilledLine('-');
@@ -846,7 +842,7 @@ namespace SeldaRo.Printing
                   
                 // The amount is followed by the total, which is right-aligned in a 16-character
                 // field.
-                printReport.AddLineStartEnd(lineString, product.amount.ToString("0") + FillToSizeFromLeft(((decimal)product.GetTotal()).ToString("0.00") + " CZK", 16), LineAlign.Center);
+                printReport.AddLineStartEnd(lineString, product.amount.ToString("0") + FillToSizeFromLeft(product.GetTotal().ToString("0.00") + " CZK", 16), LineAlign.Center);
             }
             printReport.AddFilledLine('*');
             printReport.AddLine("Přehled DPH", LineAlign.Left);
@@ -954,14 +950,14 @@ namespace SeldaRo.Printing
             this.licenceValid = licenceValid;
         }
 
-        internal void SetPrintTickets(bool v)
+        internal void SetPrintTickets(bool printTickets)
         {
-            PrintTickets = v;
+            PrintTickets = printTickets;
         }
 
-        internal void SetPrintReceipts(bool v)
+        internal void SetPrintReceipts(bool printReceipts)
         {
-            PrintReceipts = v;
+            PrintReceipts = printReceipts;
         }
 
         internal void SetTicketMagicField(string ticketMagicField)
